@@ -398,18 +398,24 @@ namespace PriroLix
 
         private void ShowInfo(string title, string message)
         {
-            tray.BalloonTipTitle = title;
-            tray.BalloonTipText = message;
-            tray.BalloonTipIcon = ToolTipIcon.Info;
-            tray.ShowBalloonTip(6000);
+            RunOnUi(delegate
+            {
+                tray.BalloonTipTitle = title;
+                tray.BalloonTipText = message;
+                tray.BalloonTipIcon = ToolTipIcon.Info;
+                tray.ShowBalloonTip(6000);
+            });
         }
 
         private void ShowError(string title, string message)
         {
-            tray.BalloonTipTitle = title;
-            tray.BalloonTipText = string.IsNullOrWhiteSpace(message) ? "Bilinmeyen hata" : message;
-            tray.BalloonTipIcon = ToolTipIcon.Error;
-            tray.ShowBalloonTip(9000);
+            RunOnUi(delegate
+            {
+                tray.BalloonTipTitle = title;
+                tray.BalloonTipText = string.IsNullOrWhiteSpace(message) ? "Bilinmeyen hata" : message;
+                tray.BalloonTipIcon = ToolTipIcon.Error;
+                tray.ShowBalloonTip(9000);
+            });
         }
 
         private void ShowTestNotification()

@@ -31,6 +31,7 @@ namespace PriroLix
             var header = new Panel
             {
                 Dock = DockStyle.Top,
+                Width = ClientSize.Width,
                 Height = 64,
                 BackColor = Color.FromArgb(17, 58, 86)
             };
