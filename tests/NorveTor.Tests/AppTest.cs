@@ -97,9 +97,6 @@ namespace PriroLix.Tests
 
         private static string StartServer(string dataPath)
         {
-            // The stand-in's HttpListener shares this process's thread pool with the program's
-            // blocking WebClient calls; Mono's small default minimum starves one of them for seconds.
-            ThreadPool.SetMinThreads(16, 16);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -127,13 +124,15 @@ namespace PriroLix.Tests
             Assert.True(Ui.Pump(() => Item("Durum:").StartsWith("Durum: Bağlı - ")), Item("Durum:"));
         }
 
-        /// <summary>Types into the settings dialog and presses "Kaydet".</summary>
+        /// <summary>Types into the settings dialog, chooses "Silent" and presses "Kaydet".</summary>
         protected static void Fill(SettingsForm form, string url, string user, string password)
         {
             var boxes = form.Controls.OfType<TextBox>().ToList();
             boxes[0].Text = url;
             boxes[1].Text = user;
             boxes[2].Text = password;
+            // On a machine without a sound card, Mono's sound player spins a core for each sound.
+            form.Controls.OfType<ComboBox>().Single().SelectedItem = "Silent";
             Ui.Button(form, "Kaydet").PerformClick();
         }
 

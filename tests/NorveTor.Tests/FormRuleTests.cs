@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Xunit;
 
@@ -53,7 +52,6 @@ namespace PriroLix.Tests
             using (var form = new SettingsForm(new Config { NotificationSound = stored }))
             {
                 Assert.Equal(shown, form.NotificationSound);
-                Ui.Raise(Ui.Button(form, "Sesi Dene"), "OnClick", EventArgs.Empty);
             }
         }
     }

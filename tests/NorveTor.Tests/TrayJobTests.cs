@@ -155,6 +155,7 @@ namespace PriroLix.Tests
         [Fact]
         public void TestNotificationShowsBalloon()
         {
+            SaveConfig(new Config { NotificationSound = "Silent" });
             Start(f => Ui.Button(f, "İptal").PerformClick());
 
             Click("Test Bildirimi");
