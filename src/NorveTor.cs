@@ -265,7 +265,8 @@ namespace PriroLix
                 }
 
                 SaveConfig();
-                tray.Text = "Çözsan Metal - " + (config.Username ?? "Bildirim");
+                string text = "Çözsan Metal - " + (config.Username ?? "Bildirim");
+                tray.Text = text.Length > 63 ? text.Substring(0, 63) : text;
                 PollAsync(true);
             }
         }
@@ -439,11 +440,12 @@ namespace PriroLix
                 }
 
                 string who = string.IsNullOrWhiteSpace(config.Username) ? "Bildirim" : config.Username;
-                tray.Text = "Çözsan Metal - " + who + " | Okunmamış: " + count;
-                if (tray.Text.Length > 63)
+                string text = "Çözsan Metal - " + who + " | Okunmamış: " + count;
+                if (text.Length > 63)
                 {
-                    tray.Text = tray.Text.Substring(0, 63);
+                    text = text.Substring(0, 63);
                 }
+                tray.Text = text;
                 SetTrayBadge(count);
                 if (notificationForm != null && !notificationForm.IsDisposed)
                 {
@@ -685,8 +687,8 @@ namespace PriroLix
                         {
                             notificationForm.RemoveNotification(notificationId);
                         }
+                        PollAsync(false);
                     });
-                    PollAsync(false);
                 }
                 catch { }
             });

@@ -118,9 +118,9 @@ namespace PriroLix.Tests
         }
 
         /// <summary>A first start, logged in from the settings dialog, until the first poll answers.</summary>
-        protected void StartLoggedIn()
+        protected void StartLoggedIn(string user = "ahmet")
         {
-            Start(f => Fill(f, BaseUrl, "ahmet", "ahmet123"));
+            Start(f => Fill(f, BaseUrl, user, "ahmet123"));
             Assert.True(Ui.Pump(() => Item("Durum:").StartsWith("Durum: Bağlı - ")), Item("Durum:"));
         }
 

@@ -22,15 +22,24 @@ namespace PriroLix.Tests
             Assert.Equal("Durum: Başlatılıyor", Item("Durum:"));
         }
 
-        [Fact]
-        public void LoginFromSettingsSavesTokenAndPolls()
+        [Theory]
+        [InlineData("ahmet", "Çözsan Metal - ahmet | Okunmamış: 3")]
+        // The tray's text takes at most 63 characters.
+        [InlineData("ahmet.yilmaz.uretim-planlama@pelvevia-metal-sanayi.com.tr", "Çözsan Metal - ahmet.yilmaz.uretim-planlama@pelvevia-metal-sana")]
+        public void LoginFromSettingsSavesTokenAndPolls(string user, string trayText)
         {
-            StartLoggedIn();
+            EditData(d =>
+            {
+                d.users.Add(new User { username = user, password = "ahmet123" });
+                d.notifications.ForEach(n => { if (n.username == "ahmet") n.username = user; });
+            });
+            StartLoggedIn(user);
 
             var saved = SavedConfig();
             Assert.Equal(BaseUrl, saved.BaseUrl);
-            Assert.Equal("ahmet", saved.Username);
+            Assert.Equal(user, saved.Username);
             Assert.False(string.IsNullOrEmpty(saved.Token));
+            Assert.True(Ui.Pump(() => Tray.Text == trayText && Tray.Icon != Ui.Field<Icon>(App, "baseTrayIcon")), Tray.Text);
         }
 
         [Theory]
