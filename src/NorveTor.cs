@@ -702,12 +702,10 @@ namespace PriroLix
                 return;
             }
 
-            int notificationId = lastNotificationId;
-            string url = lastUrl;
-            TryOpen(url);
-            if (notificationId > 0)
+            TryOpen(lastUrl);
+            if (lastNotificationId > 0)
             {
-                MarkNotificationRead(notificationId);
+                MarkNotificationRead(lastNotificationId);
             }
         }
 
