@@ -572,12 +572,12 @@ namespace PriroLix
                 using (var g = Graphics.FromImage(bmp))
                 {
                     g.Clear(Color.Transparent);
-                    g.DrawIcon(baseTrayIcon, new Rectangle(0, 0, 32, 32));
+                    g.DrawIcon(baseTrayIcon, new Rectangle(0, 0, bmp.Width, bmp.Height));
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
                     var label = count > 99 ? "99+" : count.ToString();
                     var size = label.Length >= 3 ? 20 : 17;
-                    var x = 32 - size;
+                    var x = bmp.Width - size;
                     var y = 0;
                     using (var fill = new SolidBrush(Color.FromArgb(220, 35, 45)))
                     {
