@@ -62,7 +62,7 @@ namespace PriroLix
 
             var testSoundButton = new Button { Left = 385, Top = 186, Width = 90, Height = 29, Text = "Sesi Dene" };
             // The test plays the choice at once on the UI thread: Console.Beep and Thread.Sleep
-            // block, so the dialog stops responding until the tones end, about 0.7 s at most for
+            // block, so the dialog stops responding until the tones end, about 0.55 s at most for
             // "Doorbell" or "Urgent".
             testSoundButton.Click += (s, e) =>
             {
@@ -99,8 +99,7 @@ namespace PriroLix
             chkAuto = new CheckBox { Left = 165, Top = 230, Width = 310, Text = "Windows açılışında otomatik çalıştır", Checked = config.AutoStart };
             Controls.Add(chkAuto);
 
-            var note = new Label { Left = 165, Top = 260, Width = 310, Height = 22, Text = "Kontrol aralığı: 3 saniye" };
-            Controls.Add(note);
+            Controls.Add(new Label { Left = 165, Top = 260, Width = 310, Height = 22, Text = "Kontrol aralığı: 3 saniye" });
 
             // Setting DialogResult on the buttons closes a modal ShowDialog with OK or Cancel
             // without click handlers; AcceptButton and CancelButton also map Enter and Esc to
